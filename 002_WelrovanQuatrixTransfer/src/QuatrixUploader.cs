@@ -179,6 +179,7 @@ namespace Welrovan.Quatrix.Transfer
 		public void Suspend()
 		{
 			State = UploadStatus.Suspended;
+			ForEachInTransfer(file => file.Suspend());
 		}
 
 		/// <summary>
@@ -187,6 +188,7 @@ namespace Welrovan.Quatrix.Transfer
 		public void Resume()
 		{
 			State = UploadStatus.Upload;
+			ForEachInTransfer(file => file.Resume());
 		}
 
         /// <summary>
@@ -203,6 +205,14 @@ namespace Welrovan.Quatrix.Transfer
 				return;
 			State = UploadStatus.Canceled;
 			stopped = true;
+			ForEachInTransfer(file => file.Stop());
+		}
+
+		/// <summary>
+		/// Runs the action on each item in transfer that is not canceled.
+		/// </summary>
+		private void ForEachInTransfer(Action<IQuatrixUpload> action)
+		{
 			try
 			{
 				locker.EnterWriteLock();
@@ -213,7 +223,7 @@ namespace Welrovan.Quatrix.Transfer
 					var file = copy.Dequeue();
 					if (file == null || file.Status == UploadStatus.Canceled)
 						continue;
-					file.Stop();
+					action(file);
 				}
 			}
 			catch (Exception ex)

@@ -10,14 +10,14 @@ namespace Welrovan.Environment.Update
 	[Flags]
 	public enum UpdateStates
 	{
-		Waiting,
-		Check,
-		HasUpdates,
+		Default,
+		Checking,
+		UpdateAvailable,
 		Downloading,
 		Installing,
-		Latest,
+		UpToDate,
 		Updated,
-		Failed
+		Error
 	}
 	
 	public class QuatrixUpdate : QuatrixInstaller
@@ -40,14 +40,14 @@ namespace Welrovan.Environment.Update
 			}
 			catch
 			{
-				State = UpdateStates.Failed;
+				State = UpdateStates.Error;
 				throw;
 			}
 		}
 				
 		public QuatrixUpdate(IQuatrixRequest request, ProductInfo productInfo, string updateUri)
 		{
-			State = UpdateStates.Waiting;
+			State = UpdateStates.Default;
 			this.productInfo = productInfo;
 			ServerVersion = productInfo.Version;
 			UpdateUri = new Uri(request.Referer + updateUri + '/' + ClientVersion.Version.ToString(3));
@@ -56,7 +56,7 @@ namespace Welrovan.Environment.Update
 		
 		public bool Fetch()
 		{
-			State = UpdateStates.Check;
+			State = UpdateStates.Checking;
 						
 			var wr = WebRequest.Create(UpdateUri) as HttpWebRequest;
 			HttpWebResponse webResponse = null;
@@ -83,7 +83,7 @@ namespace Welrovan.Environment.Update
 				
 				ServerVersion = GetVersion();
 				
-				State = UpdateStates.HasUpdates;
+				State = UpdateStates.UpdateAvailable;
 				
 				return true;
 				
@@ -95,18 +95,18 @@ namespace Welrovan.Environment.Update
 					var error = exception.Response as HttpWebResponse;
 					if(error.StatusCode == HttpStatusCode.NotFound)
 					{
-						State = UpdateStates.Latest;
+						State = UpdateStates.UpToDate;
 						return false;
 					}
 				}
 				
-				State = UpdateStates.Failed;
+				State = UpdateStates.Error;
 				throw;
 				
 			}
 			catch
 			{
-				State = UpdateStates.Failed;
+				State = UpdateStates.Error;
 				throw;
 			}
 			
@@ -129,7 +129,7 @@ namespace Welrovan.Environment.Update
 		{
 			if(string.IsNullOrEmpty(fileUpdateUri))
 			{
-				State = UpdateStates.Failed;
+				State = UpdateStates.Error;
 				throw new QuatrixUpdateException(Error.cant_find_update_uri, 16392);
 			}
 			
@@ -144,7 +144,7 @@ namespace Welrovan.Environment.Update
 				}
 				catch
 				{
-					State = UpdateStates.Failed;
+					State = UpdateStates.Error;
 					throw;
 				}
 			}
