@@ -9,6 +9,7 @@ namespace QOP10NF40
 
     using Welrovan.Quatrix;
     using Welrovan.Quatrix.Diagnostics;
+    using Welrovan.Quatrix.Enumeration;
     using Welrovan.Quatrix.Transfer;
 
     using Operations = Welrovan.Quatrix.Operations;
@@ -27,10 +28,10 @@ namespace QOP10NF40
         public Outlook.Application Application => Globals.ThisAddIn.Application;
         public override QApi API { get; protected internal set; } = null;
         /// <summary>
-        /// Counts as signed in only when a session object exists and reports CONNECTED; a loaded
+        /// Counts as signed in only when a session object exists and reports loggedIn; a loaded
         /// but expired session reads as false.
         /// </summary>
-        public bool IsLoggedIn => (API != null) && API.Status.Equals(QSessionStatus.CONNECTED);
+        public bool IsLoggedIn => (API != null) && API.Status.Equals(SessionStatus.loggedIn);
         /// <summary>
         /// Returns the mail being composed in the focused window, either a separate inspector or an
         /// inline reply in the explorer, and null when the focus holds no mail item.

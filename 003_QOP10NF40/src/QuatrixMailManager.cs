@@ -22,6 +22,16 @@ namespace QOP10NF40
         protected readonly Outlook.Explorer explorer = null;
         protected readonly Outlook.Inspectors inspectors = null;
 
+        public QuatrixMailManager()
+        {
+            explorer = Application.ActiveExplorer();
+            inspectors = Application.Inspectors;
+            Application.ItemSend += Application_ItemSend;
+            inspectors.NewInspector += Inspectors_NewInspector;
+            explorer.InlineResponse += Explorer_InlineResponse;
+            explorer.InlineResponseClose += Explorer_InlineResponseClose;
+        }
+
         /// <summary>
         /// Always returns true, which the send handler stores in Cancel: Outlook never sends the
         /// mail itself once an upload window exists. A start failure is logged and reported through
