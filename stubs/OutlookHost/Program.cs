@@ -83,7 +83,7 @@ namespace OutlookHost
         {
             this.app = app;
             Text = "Outlook (stand-in)";
-            Size = new Size(800, 500);
+            Size = new Size(1000, 500);
             var menu = new ToolStrip { Dock = DockStyle.Top };
             menu.Items.Add("New mail", null, (sender, e) => NewMail());
             menu.Items.Add("Reply inline", null, (sender, e) => ReplyInline());

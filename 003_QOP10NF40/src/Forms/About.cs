@@ -277,7 +277,7 @@ namespace QOP10NF40.Forms
             var task = Task.Run(()=>
             {
                 ChangeText(btnUpdate, message);
-                btnUpdate.Invoke((MethodInvoker)(() => btnUpdate.Font = new Font(btnUpdate.Font, FontStyle.Regular)), cancellationToken);
+                btnUpdate.Invoke((MethodInvoker)(() => btnUpdate.Font = new Font(btnUpdate.Font, FontStyle.Regular)));
 
                 var n = 1;
                 while (!stop)
