@@ -124,7 +124,7 @@ namespace OutlookHost
         {
             var mail = app.CreateMailItem();
             var inspector = app.Inspectors.Add(mail);
-            var window = new Form { Text = "Untitled - Message", Size = new Size(640, 420), Tag = mail };
+            var window = new Form { Text = "Untitled - Message", Size = new Size(1000, 420), Tag = mail };
             var slot = new Panel { Dock = DockStyle.Top, Height = 28 };
             window.Controls.Add(new MailEditor(mail, window.Close));
             window.Controls.Add(slot);
