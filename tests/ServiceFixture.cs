@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using QuatrixServer;
@@ -17,6 +18,7 @@ namespace Welrovan.Tests
         public string Host { get { return Server.Base; } }
         public string Updates { get; private set; }
         public string Root { get; private set; }
+        public StringWriter Output { get; } = new StringWriter();
 
         public ServiceFixture()
         {
@@ -27,6 +29,7 @@ namespace Welrovan.Tests
             Root = Path.Combine(Path.GetTempPath(), "quatrix-tests-" + port);
             Updates = Path.Combine(Root, "updates");
             Directory.CreateDirectory(Updates);
+            Console.SetOut(TextWriter.Synchronized(Output));
             Server = new Server("127.0.0.1", port, Path.Combine(Root, "data"), Updates);
             Server.Start();
         }
@@ -41,6 +44,14 @@ namespace Welrovan.Tests
         public void Dispose()
         {
             Server.Stop();
+        }
+    }
+
+    static class TextExtensions
+    {
+        public static string[] Lines(this StringWriter writer)
+        {
+            return writer.ToString().Split('\n').Select(l => l.TrimEnd('\r')).ToArray();
         }
     }
 
