@@ -23,7 +23,7 @@ namespace QuatrixServer
         public ApiError(int status, int code, string message, string ip = null) : base(message) { Status = status; Code = code; Ip = ip; }
     }
 
-    class Session { public JObject Account; public string Status, Code; public DateTime Seen; }
+    class Session { public JObject Account; public string Id, Status, Code; public DateTime Seen; }
 
     class Node { public string Id, Name, Parent, Owner; public bool Folder; public long Size; }
 
@@ -235,11 +235,10 @@ namespace QuatrixServer
 
         JToken Open(JObject account, string status, string code)
         {
-            var session = new Session { Account = account, Status = status, Code = code, Seen = DateTime.UtcNow };
-            var id = Guid.NewGuid().ToString("N");
-            lock (sync) sessions[id] = session;
-            Print("session {0} for {1}: {2}", id, account["email"], status);
-            return new JObject { ["session"] = id, ["status"] = status };
+            var session = new Session { Account = account, Id = Guid.NewGuid().ToString("N"), Status = status, Code = code, Seen = DateTime.UtcNow };
+            lock (sync) sessions[session.Id] = session;
+            Print("session {0} for {1}: {2}", session.Id, account["email"], status);
+            return new JObject { ["session"] = session.Id, ["status"] = status };
         }
 
         Session Find(HttpListenerRequest request)
@@ -279,7 +278,7 @@ namespace QuatrixServer
                 throw pin ? new ApiError(400, 84, "Wrong PIN") : new ApiError(400, 83, "Wrong code");
             session.Status = "loggedIn";
             Print("session for {0}: loggedIn", session.Account["email"]);
-            return new JObject { ["session"] = sessions.First(s => s.Value == session).Key, ["status"] = session.Status };
+            return new JObject { ["session"] = session.Id, ["status"] = session.Status };
         }
 
         JToken Enrol(Session session)
