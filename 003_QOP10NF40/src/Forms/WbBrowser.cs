@@ -23,19 +23,24 @@ namespace QOP10NF40.Forms
             Height = 600;
             StartPosition = FormStartPosition.CenterParent;
             Controls.Add(browser);
-            browser.Navigating += Browser_Navigating;
+            browser.Navigating += (sender, e) => e.Cancel = TakeToken(e.Url);
+            browser.Navigated += (sender, e) => TakeToken(e.Url);
             browser.Navigate(idpUrl + (idpUrl.Contains("?") ? "&" : "?") + "return=" + Uri.EscapeDataString(returnUrl));
         }
 
-        private void Browser_Navigating(object sender, WebBrowserNavigatingEventArgs e)
+        /// <summary>
+        /// True when the browser reached the return address: the window then closes, with OK
+        /// if the address held a token.
+        /// </summary>
+        private bool TakeToken(Uri url)
         {
-            if (!e.Url.AbsoluteUri.StartsWith(returnUrl, StringComparison.OrdinalIgnoreCase))
-                return;
-            e.Cancel = true;
-            foreach (var pair in e.Url.Query.TrimStart('?').Split('&'))
+            if (!url.AbsoluteUri.StartsWith(returnUrl, StringComparison.OrdinalIgnoreCase))
+                return false;
+            foreach (var pair in url.Query.TrimStart('?').Split('&'))
                 if (pair.StartsWith("token="))
                     Token = Uri.UnescapeDataString(pair.Substring(6));
             DialogResult = string.IsNullOrEmpty(Token) ? DialogResult.Cancel : DialogResult.OK;
+            return true;
         }
     }
 }
