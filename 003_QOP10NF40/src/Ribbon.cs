@@ -37,7 +37,7 @@ namespace QOP10NF40
 
         public void UpdateSessionState()
         {
-            bool loggedIn = Manager != null && Manager.IsLoggedIn;
+            bool loggedIn = Manager.IsLoggedIn;
             btnSignIn.Enabled = !loggedIn;
             btnSignOut.Enabled = loggedIn;
             lbState.Text = loggedIn ? "Signed in as " + Manager.API.Email : "Signed out";
