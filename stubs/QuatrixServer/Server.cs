@@ -41,6 +41,8 @@ namespace QuatrixServer
         readonly Dictionary<string, Node> nodes = new Dictionary<string, Node>();
         readonly Dictionary<string, Upload> uploads = new Dictionary<string, Upload>();
         readonly Dictionary<string, List<string>> shares = new Dictionary<string, List<string>>();
+        Thread accept;
+        volatile bool stopped;
         int next;
 
         public string Base { get; private set; }
@@ -66,9 +68,9 @@ namespace QuatrixServer
         public void Start()
         {
             listener.Start();
-            new Thread(() =>
+            accept = new Thread(() =>
             {
-                while (listener.IsListening)
+                while (!stopped)
                 {
                     try
                     {
@@ -78,10 +80,20 @@ namespace QuatrixServer
                     catch (HttpListenerException) { }
                     catch (ObjectDisposedException) { }
                 }
-            }) { IsBackground = true }.Start();
+            }) { IsBackground = true };
+            accept.Start();
         }
 
-        public void Stop() { listener.Close(); }
+        /// <summary>
+        /// Closes the listener and waits for the accept loop to end. The loop checks its own flag,
+        /// since Mono's listener still reports IsListening once closed.
+        /// </summary>
+        public void Stop()
+        {
+            stopped = true;
+            listener.Close();
+            accept.Join();
+        }
 
         static void Print(string format, params object[] args)
         {
