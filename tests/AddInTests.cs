@@ -28,8 +28,6 @@ namespace Welrovan.Tests
         public AddInTests(ServiceFixture service)
         {
             this.service = service;
-            foreach (var update in Directory.GetFiles(service.Updates))
-                File.Delete(update);
             file = Path.Combine(service.Root, "attached.txt");
             File.WriteAllText(file, "attached bytes");
             if (addIn != null)

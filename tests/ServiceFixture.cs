@@ -10,28 +10,32 @@ using Xunit;
 namespace Welrovan.Tests
 {
     /// <summary>
-    /// The stand-in service on a free loopback port, with its own data and updates folders.
+    /// The stand-in service on a free loopback port, with its own data folder and no updates.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
         public Server Server { get; private set; }
         public string Host { get { return Server.Base; } }
-        public string Updates { get; private set; }
         public string Root { get; private set; }
         public StringWriter Output { get; } = new StringWriter();
 
         public ServiceFixture()
         {
+            int port = FreePort();
+            Root = Path.Combine(Path.GetTempPath(), "quatrix-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Root);
+            Console.SetOut(TextWriter.Synchronized(Output));
+            Server = new Server("127.0.0.1", port, Path.Combine(Root, "data"), Path.Combine(Root, "updates"));
+            Server.Start();
+        }
+
+        public static int FreePort()
+        {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Root = Path.Combine(Path.GetTempPath(), "quatrix-tests-" + port);
-            Updates = Path.Combine(Root, "updates");
-            Directory.CreateDirectory(Updates);
-            Console.SetOut(TextWriter.Synchronized(Output));
-            Server = new Server("127.0.0.1", port, Path.Combine(Root, "data"), Updates);
-            Server.Start();
+            return port;
         }
 
         public QApi SignIn(string email = "user@example.com")
@@ -44,6 +48,13 @@ namespace Welrovan.Tests
         public void Dispose()
         {
             Server.Stop();
+            try
+            {
+                Directory.Delete(Root, true);
+            }
+            catch (IOException)
+            {
+            }
         }
     }
 

@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using QuatrixServer;
 using Welrovan.Environment;
 using Welrovan.Environment.Update;
 using Welrovan.Quatrix;
@@ -13,13 +14,26 @@ namespace Welrovan.Tests
     [Collection("service")]
     public class UpdateTests
     {
+        /// <summary>
+        /// A service of their own, so that no package they put up is offered to the add-in's
+        /// background check in the other tests.
+        /// </summary>
+        static Server updateService;
         readonly ServiceFixture service;
+        readonly string updates;
         readonly ProductInfo addIn = new ProductInfo(typeof(QOP10NF40.ThisAddIn).Assembly);
 
         public UpdateTests(ServiceFixture service)
         {
             this.service = service;
-            foreach (var file in Directory.GetFiles(service.Updates))
+            updates = Path.Combine(service.Root, "own-updates");
+            if (updateService == null)
+            {
+                updateService = new Server("127.0.0.1", ServiceFixture.FreePort(), Path.Combine(service.Root, "own-data"), updates);
+                updateService.Start();
+            }
+            Directory.CreateDirectory(updates);
+            foreach (var file in Directory.GetFiles(updates))
                 File.Delete(file);
             var msiexec = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "msiexec"));
             if (!System.Environment.GetEnvironmentVariable("PATH").StartsWith(msiexec))
@@ -34,7 +48,7 @@ namespace Welrovan.Tests
 
         QuatrixUpdate Update(string referer = null)
         {
-            return new QuatrixUpdate(new Service { Referer = referer ?? service.Host }, addIn, "/api/app/update/outlookplugin");
+            return new QuatrixUpdate(new Service { Referer = referer ?? updateService.Base }, addIn, "/api/app/update/outlookplugin");
         }
 
         [Fact]
@@ -43,8 +57,8 @@ namespace Welrovan.Tests
             var update = Update();
             Assert.False(update.Fetch());
             Assert.Equal(UpdateStates.UpToDate, update.State);
-            File.WriteAllText(Path.Combine(service.Updates, "QOP10NF40-1.0.0.msi"), "same");
-            File.WriteAllText(Path.Combine(service.Updates, "QOP10NF40-1.2.3.msi"), "package 1.2.3");
+            File.WriteAllText(Path.Combine(updates, "QOP10NF40-1.0.0.msi"), "same");
+            File.WriteAllText(Path.Combine(updates, "QOP10NF40-1.2.3.msi"), "package 1.2.3");
             Assert.True(update.Fetch());
             Assert.Equal(UpdateStates.UpdateAvailable, update.State);
             Assert.Equal(new Version(1, 2, 3), update.ServerVersion);
@@ -63,7 +77,7 @@ namespace Welrovan.Tests
             var update = Update();
             Assert.Equal(0x4008, Assert.Throws<QuatrixUpdateException>(() => update.Download()).Code);
             Assert.Equal(0x4006, Assert.Throws<QuatrixUpdateException>(() => update.Install()).Code);
-            File.WriteAllText(Path.Combine(service.Updates, "QOP10NF40-2.0.0.msi"), string.Empty);
+            File.WriteAllText(Path.Combine(updates, "QOP10NF40-2.0.0.msi"), string.Empty);
             Assert.True(update.Fetch());
             update.Download();
             Assert.Equal(0x4007, Assert.Throws<QuatrixUpdateException>(() => update.Install()).Code);
@@ -82,7 +96,7 @@ namespace Welrovan.Tests
         int Answer(int status, string body)
         {
             var listener = new HttpListener();
-            var prefix = service.Host.Replace(":" + new Uri(service.Host).Port, ":" + (new Uri(service.Host).Port + 1));
+            var prefix = "http://127.0.0.1:" + ServiceFixture.FreePort();
             listener.Prefixes.Add(prefix + "/");
             listener.Start();
             new Thread(() =>
