@@ -95,7 +95,7 @@ namespace Welrovan.Tests
         [Fact]
         public void IdentityProviderTokenSignsIn()
         {
-            var api = new QApi(service.Host);
+            var api = new QApi(service.Host) { Email = "user@example.com" };
             var request = (HttpWebRequest)WebRequest.Create(api.AccountInfo.Idps[0].url + "?return=" + Uri.EscapeDataString(service.Host + "/sso/return"));
             request.AllowAutoRedirect = false;
             string location;
@@ -103,7 +103,7 @@ namespace Welrovan.Tests
                 location = response.Headers["Location"];
             Assert.StartsWith(service.Host + "/sso/return?token=", location);
             Assert.True(api.LoginWithToken(location.Split('=').Last()));
-            Assert.Equal("sso@example.com", api.Profile.email);
+            Assert.Equal("sso@example.com", api.Email);
             Assert.Throws<QuatrixException>(() => new QApi(service.Host).LoginWithToken("forged"));
         }
 

@@ -106,12 +106,16 @@ namespace Welrovan.Quatrix
         }
 
         /// <summary>
-        /// Signs in with a token an identity provider handed back.
+        /// Signs in with a token an identity provider handed back; the address becomes the one
+        /// the service signed in.
         /// </summary>
         public bool LoginWithToken(string token)
         {
             session = null;
-            return Open(Call("POST", "/api/login/token", new { token }));
+            if (!Open(Call("POST", "/api/login/token", new { token })))
+                return false;
+            Email = profile.email;
+            return true;
         }
 
         public void Logout()
