@@ -110,6 +110,40 @@ namespace Welrovan.Tests
         }
 
         [Fact]
+        public void ARememberedCodeAccountFinishesItsCodeStepAtTheNextStart()
+        {
+            Local.Quatrix.SaveSession(new Welrovan.Quatrix.QApi(service.Host) { Email = "code@example.com", Password = "secret", Remember = RememberOptions.RememberMe });
+            var next = new ThisAddIn(new Outlook.Application());
+            bool hostShown = true;
+            string caption = null;
+            int ticks = 0;
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += (sender, e) =>
+            {
+                var auth = Application.OpenForms.OfType<QOP10NF40.Forms.Authorization>().FirstOrDefault(f => f.Visible);
+                if (auth == null)
+                    return;
+                if (caption == null)
+                {
+                    hostShown = auth.Controls["lbHost"].Visible;
+                    caption = auth.Controls["btnLogIn"].Text;
+                    auth.Controls["txtMultiFactor"].Text = service.Output.Lines().Last(l => l.StartsWith("code for code@example.com")).Split(' ').Last();
+                    ((Button)auth.Controls["btnLogIn"]).PerformClick();
+                }
+                else if (++ticks == 50)
+                    auth.Close();
+            };
+            timer.Start();
+            next.Startup();
+            timer.Dispose();
+            Local.Quatrix.ClearSession();
+            Globals.ThisAddIn = addIn;
+            Assert.False(hostShown);
+            Assert.Equal("Login", caption);
+            Assert.Equal("Signed in as code@example.com", next.ribbon.Items.OfType<ToolStripLabel>().Last().Text);
+        }
+
+        [Fact]
         public void SignInDialogWalksTheHostCredentialsAndCodeSteps()
         {
             Manager.API = null;

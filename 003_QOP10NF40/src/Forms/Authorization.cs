@@ -243,6 +243,12 @@ namespace QOP10NF40.Forms
             if (API == null)
                 return;
 
+            // The start-up sign-in reaches this step without the host step: its label goes, and
+            // the caption moves on so the next click sends the code.
+            lbHost.Visible = false;
+            if (btnLogIn.Text == CONTINUE)
+                btnLogIn.Text = LOGIN;
+
             switch (API.Status)
             {
                 case SessionStatus.expectingAuthenticationResponse:
