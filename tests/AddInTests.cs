@@ -209,6 +209,27 @@ namespace Welrovan.Tests
         }
 
         [Fact]
+        public void SendingAgainDuringTheUploadLeavesItToSendTheMailOnce()
+        {
+            SignIn();
+            var big = Path.Combine(service.Root, "big.bin");
+            var bytes = new byte[40000000];
+            new Random().NextBytes(bytes);
+            File.WriteAllBytes(big, bytes);
+            var mail = Compose("known@example.com");
+            Manager.CreateAttach(new[] { big });
+            int sent = 0;
+            app.Sent += m => sent += m == mail ? 1 : 0;
+            mail.Send();
+            mail.Send();
+            Assert.Equal(0, Answer(() => Pump(() => sent > 0)));
+            var link = mail.Body.Split(' ', '\r', '\n').First(w => w.StartsWith(service.Host + "/share/"));
+            var client = new WebClient();
+            Assert.Equal(bytes, client.DownloadData(client.DownloadString(link).Trim().Split(' ')[1]));
+            Assert.Equal(1, sent);
+        }
+
+        [Fact]
         public void AnInvalidRecipientCancelsTheSend()
         {
             SignIn();

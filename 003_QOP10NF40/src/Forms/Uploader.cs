@@ -76,9 +76,12 @@ namespace QOP10NF40.Forms
 
         /// <summary>
         /// Uploads the queue into a new folder of the user's space; OnFinished shares and sends.
+        /// A send while uploading or sharing leaves the running upload to send the mail.
         /// </summary>
         public void Start()
         {
+            if (InProcess)
+                return;
             var home = owner.API.Profile.home;
             uploader.DestinationFolder = FileOperations.CreateFolder(home, "Outlook " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
             total = uploader.ByteToSendLenght;
