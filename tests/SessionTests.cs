@@ -131,6 +131,7 @@ namespace Welrovan.Tests
             Assert.False(Functions.SaveData<QApi>(null, path));
             Assert.False(File.Exists(path));
             Assert.Null(Functions.LoadData<QApi>(path));
+            Assert.Equal(Path.GetFileName(Local.Quatrix.Drive.SyncFolderPath), Path.GetFileName(Local.Quatrix.Drive.VariableSyncFolder));
         }
     }
 }

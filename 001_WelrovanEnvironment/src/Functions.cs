@@ -29,7 +29,7 @@ namespace Welrovan.Environment
 				Directory.CreateDirectory(directoryName);
 			}
 			
-			using (Stream stream = new FileStream(savePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None))
+			using (Stream stream = new FileStream(savePath, FileMode.Create, FileAccess.Write, FileShare.None))
 			{
 				BinaryFormatter binaryFormatter = new BinaryFormatter();
 				binaryFormatter.Serialize(stream, objGraph);

@@ -213,7 +213,7 @@ namespace Welrovan.Environment
 				{
 					get
 					{
-						return Path.Combine("%USERPROFILE%", FolderName);
+						return Path.Combine("%USERPROFILE%", SyncFolderName);
 					}
 				}
 			} // Drive

@@ -29,7 +29,7 @@ namespace Welrovan.Environment
 						asmTitle = assemblyTitlt.Title;
 					else
 					{
-						asmTitle = Path.GetFileNameWithoutExtension(Assembly.GetExecutingAssembly().CodeBase);
+						asmTitle = Path.GetFileNameWithoutExtension(CurrentAssembly.CodeBase);
 					}
 				}
 				return asmTitle;

@@ -17,17 +17,19 @@ namespace Welrovan.Environment.Update
 			var info = new ProcessStartInfo("msiexec", string.Format("/i \"{0}\" /qn", MsiPackege));
 			info.Verb = "runas";
 						
-			var process = new Process();
-			process.StartInfo = info;
-			process.Start();
-			
-			do 
+			using (var process = new Process())
 			{
-				process.WaitForExit();
-			}while (!process.HasExited);
-			
-			if( process.ExitCode != 0 )
-				throw new QuatrixUpdateException(string.Format(Error.install_error, process.ExitCode), 16391);
+				process.StartInfo = info;
+				process.Start();
+				
+				do 
+				{
+					process.WaitForExit();
+				}while (!process.HasExited);
+				
+				if( process.ExitCode != 0 )
+					throw new QuatrixUpdateException(string.Format(Error.install_error, process.ExitCode), 16391);
+			}
 		}
 				
 				
