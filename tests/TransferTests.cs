@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Welrovan.Quatrix;
 using Welrovan.Quatrix.Operations;
@@ -73,6 +74,25 @@ namespace Welrovan.Tests
                 Assert.Equal(File.ReadAllBytes(Path.Combine(dir, line[0])), client.DownloadData(line[1]));
         }
 
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        WeakReference Finished()
+        {
+            var uploader = new QuatrixUploader();
+            var upload = uploader.Add(Write("once.txt", 4));
+            Run(uploader);
+            return new WeakReference(upload);
+        }
+
+        [Fact]
+        public void AFinishedUploadIsNotKeptAlive()
+        {
+            var weak = Finished();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            Assert.False(weak.IsAlive);
+        }
+
         [Fact]
         public void AFileThatFailsGoesToTheErrorLogAndTheOthersStillUpload()
         {
@@ -86,11 +106,28 @@ namespace Welrovan.Tests
             Assert.Same(failing, uploader.ErrorLog.Single().Item1);
         }
 
+        class Probe : FileUploadSlim
+        {
+            public Probe(string path) : base(path)
+            {
+            }
+
+            /// <summary>
+            /// What a lost network does to the upload.
+            /// </summary>
+            public void LoseNetwork()
+            {
+                Disconnect();
+            }
+        }
+
         [Fact]
         public void SuspendHoldsTheUploadAndResumeFinishesIt()
         {
             var uploader = new QuatrixUploader();
-            var file = uploader.Add(Write("held.bin", 12000000));
+            var file = new Probe(Write("held.bin", 12000000));
+            uploader.Add(file);
+            var whileHeld = UploadStatus.None;
             var held = new ManualResetEvent(false);
             file.ProgressChanged += (sender, e) =>
             {
@@ -106,10 +143,15 @@ namespace Welrovan.Tests
                 Thread.Sleep(500);
                 Assert.Equal(UploadStatus.Suspended, file.Status);
                 Assert.Equal(4000000, file.Position);
+                file.LoseNetwork();
+                whileHeld = file.Status;
                 uploader.Resume();
             }).Start();
             Run(uploader);
+            Assert.Equal(UploadStatus.Suspended, whileHeld);
             Assert.Equal(12000000, file.Position);
+            Assert.Equal(UploadStatus.Uploaded, file.Status);
+            file.LoseNetwork();
             Assert.Equal(UploadStatus.Uploaded, file.Status);
         }
 

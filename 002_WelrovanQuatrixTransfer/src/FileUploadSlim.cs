@@ -54,8 +54,6 @@ namespace Welrovan.Quatrix.Transfer
         {
             this.status = UploadStatus.None;
             this.ResetEvent = mre;
-            // This handler is never detached, so the event source keeps every instance alive.
-            NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
         }
 
         protected internal FileUploadSlim(string path) : this(path, new ManualResetEvent(true))
@@ -153,7 +151,16 @@ namespace Welrovan.Quatrix.Transfer
         {
             if (Status == UploadStatus.Canceled)
                 return;
-            base.Start();
+            // Attached only while sending, so the static event keeps no finished upload alive.
+            NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
+            try
+            {
+                base.Start();
+            }
+            finally
+            {
+                NetworkChange.NetworkAvailabilityChanged -= NetworkChange_NetworkAvailabilityChanged;
+            }
         }
 
         public virtual void Suspend()
@@ -197,7 +204,7 @@ namespace Welrovan.Quatrix.Transfer
 
         protected virtual void Disconnect()
         {
-            if (Status == UploadStatus.Canceled || Status == UploadStatus.Disconnected)
+            if (Status == UploadStatus.Canceled || Status == UploadStatus.Disconnected || Status == UploadStatus.Uploaded || Status == UploadStatus.Suspended)
                 return;
 			Debug.Logger.Error(Settings.APP_LOG_NAME, new WebException("Upload disconnected"));
             ResetEvent.Reset();
@@ -206,7 +213,7 @@ namespace Welrovan.Quatrix.Transfer
 
         /// <summary>
         /// Network loss pauses the upload and reports zero send time, so listeners show a speed of
-        /// 0.
+        /// 0; its return resumes only an upload it paused, never one the user suspended.
         /// </summary>
         void NetworkChange_NetworkAvailabilityChanged(object sender, NetworkAvailabilityEventArgs e)
         {
@@ -220,7 +227,7 @@ namespace Welrovan.Quatrix.Transfer
                 }
 
             }
-            else
+            else if (Status == UploadStatus.Disconnected)
                 Resume();
         }
 

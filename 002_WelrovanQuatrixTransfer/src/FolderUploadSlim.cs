@@ -84,7 +84,10 @@ namespace Welrovan.Quatrix.Transfer
                 return;
             }
             if (!CleanUpOnCancel)
+            {
+                base.OnFinish();
                 return;
+            }
             if (Result != null && !string.IsNullOrEmpty(Result.id))
             {
                 FileOperations.Delete(Result);

@@ -25,9 +25,9 @@ namespace Welrovan.Quatrix.Transfer
         /// <returns>A decimal value representing the number</returns>
         public static decimal FormatByteSize(long size, out string prefix)
         {
-            // Log10 of 0 or a negative size is not a finite number, so the size must be at least
-            // 1.
-            var powIndex = (short)Math.Floor(Math.Log10(size));
+            // Log10 of 0 or a negative size is not a finite number, so such a size is given in
+            // bytes.
+            var powIndex = size > 0 ? (short)Math.Floor(Math.Log10(size)) : (short)0;
 
             short siPrefixIndex = (short)(powIndex / 3);
 

@@ -168,7 +168,15 @@ namespace Welrovan.Quatrix.Transfer
 
 		protected override void OnError(IQuatrixUpload item, Exception ex)
 		{
-			error_data.Add(Tuple.Create(item, ex));
+			try
+			{
+				locker.EnterWriteLock();
+				error_data.Add(Tuple.Create(item, ex));
+			}
+			finally
+			{
+				locker.ExitWriteLock();
+			}
 			Debug.Logger.Info(Settings.APP_LOG_NAME, item.FullName, "failed with exception:", ex.Message);
 			
 		}
