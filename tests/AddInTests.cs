@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Windows.Forms;
 using QOP10NF40;
 using Welrovan.Environment;
@@ -53,7 +54,7 @@ namespace Welrovan.Tests
 
         /// <summary>
         /// Runs the action, answering each message box it shows with the given result; returns
-        /// how many it showed.
+        /// how many it showed on this, the add-in's, thread.
         /// </summary>
         static int Answer(Action action, DialogResult result = DialogResult.OK)
         {
@@ -63,7 +64,7 @@ namespace Welrovan.Tests
             {
                 foreach (var box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name.Contains("MessageBox")).ToList())
                 {
-                    shown++;
+                    shown += box.InvokeRequired ? 0 : 1;
                     box.DialogResult = result;
                 }
             };
@@ -293,6 +294,66 @@ namespace Welrovan.Tests
                 Assert.Equal("Version: 1.0.0", about.Controls["lbVersion"].Text);
                 Pump(() => about.Controls["btnUpdate"].Text == QOP10NF40.Messages.Info.label_update_updated);
                 about.Close();
+            }
+        }
+
+        [Fact]
+        public void AnAcceptedUpdatePromptDownloadsAndInstallsOnTheDialogsThread()
+        {
+            SignIn();
+            var package = Path.Combine(service.Root, "updates", "QOP10NF40-1.2.4.msi");
+            Directory.CreateDirectory(Path.GetDirectoryName(package));
+            File.WriteAllText(package, "package 1.2.4");
+            var installed = Path.Combine(service.Root, "installed");
+            var context = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            try
+            {
+                Assert.Equal(2, Answer(() =>
+                {
+                    QOP10NF40.Forms.About.CheckAndUpdate();
+                    Pump(() => Directory.Exists(installed) && Directory.GetFiles(installed).Any(f => File.ReadAllText(f) == "package 1.2.4") && !Application.OpenForms.OfType<QOP10NF40.Forms.About>().Any());
+                }, DialogResult.Yes));
+            }
+            finally
+            {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+                File.Delete(package);
+            }
+        }
+
+        [Fact]
+        public void AnUpdateFoundBehindAnOpenAboutOrAFailedDownloadLeavesTheNextCheckToAsk()
+        {
+            SignIn();
+            var package = Path.Combine(service.Root, "updates", "QOP10NF40-1.2.3.msi");
+            Directory.CreateDirectory(Path.GetDirectoryName(package));
+            File.WriteAllText(package, "package 1.2.3");
+            Func<Form, string> label = about => about.Controls["btnUpdate"].Text;
+            Action<int> wait = ms => { var watch = Stopwatch.StartNew(); Pump(() => watch.ElapsedMilliseconds > ms); };
+            try
+            {
+                using (var open = QOP10NF40.Forms.About.Create())
+                {
+                    open.Show();
+                    Pump(() => label(open) == QOP10NF40.Messages.Info.label_update_available);
+                    Assert.Equal(0, Answer(() => { QOP10NF40.Forms.About.CheckAndUpdate(); wait(1000); }));
+                    using (var next = QOP10NF40.Forms.About.Create())
+                    {
+                        next.Show();
+                        Pump(() => label(next) == QOP10NF40.Messages.Info.label_update_available || label(next).StartsWith(QOP10NF40.Messages.Info.downloading));
+                        Assert.Equal(QOP10NF40.Messages.Info.label_update_available, label(next));
+                        File.Delete(package);
+                        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(next.Controls["btnUpdate"], new object[] { EventArgs.Empty });
+                        Pump(() => label(next) == Error.update_error);
+                    }
+                }
+                File.WriteAllText(package, "package 1.2.3");
+                Assert.Equal(1, Answer(() => { QOP10NF40.Forms.About.CheckAndUpdate(); wait(1000); }, DialogResult.No));
+            }
+            finally
+            {
+                File.Delete(package);
             }
         }
     }

@@ -10,7 +10,8 @@ using Xunit;
 namespace Welrovan.Tests
 {
     /// <summary>
-    /// The stand-in service on a free loopback port, with its own data folder and no updates.
+    /// The stand-in service on a free loopback port, with its own data folder and no updates; the
+    /// Windows Installer stand-in on PATH.
     /// </summary>
     public sealed class ServiceFixture : IDisposable
     {
@@ -27,6 +28,9 @@ namespace Welrovan.Tests
             Console.SetOut(TextWriter.Synchronized(Output));
             Server = new Server("127.0.0.1", port, Path.Combine(Root, "data"), Path.Combine(Root, "updates"));
             Server.Start();
+            var msiexec = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "msiexec"));
+            System.Environment.SetEnvironmentVariable("PATH", msiexec + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH"));
+            System.Environment.SetEnvironmentVariable("MSIEXEC_INSTALLED", Path.Combine(Root, "installed"));
         }
 
         public static int FreePort()

@@ -35,10 +35,6 @@ namespace Welrovan.Tests
             Directory.CreateDirectory(updates);
             foreach (var file in Directory.GetFiles(updates))
                 File.Delete(file);
-            var msiexec = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "stubs", "msiexec"));
-            if (!System.Environment.GetEnvironmentVariable("PATH").StartsWith(msiexec))
-                System.Environment.SetEnvironmentVariable("PATH", msiexec + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH"));
-            System.Environment.SetEnvironmentVariable("MSIEXEC_INSTALLED", Path.Combine(service.Root, "installed"));
         }
 
         class Service : IQuatrixRequest

@@ -130,6 +130,7 @@ namespace QOP10NF40
                     Local.Quatrix.SaveSession(auth.API);
                     Forms.About.CheckAndUpdate();
                 }
+                auth.Dispose();
             }
             else
             {

@@ -85,15 +85,17 @@ namespace QOP10NF40
             {
                 Logout(true);
                 Debug.Logger.Error("qx-outlook", naex);
-                // Logs out and calls itself again, so the user is asked to sign in anew. This
-                // repeats for as long as the service keeps refusing.
-                CreateAttach(urls);
+                // Once logged out it calls itself again, so the user is asked to sign in anew. A
+                // logout refused while an upload window is open ends here.
+                if (!IsLoggedIn)
+                    CreateAttach(urls);
             }
             catch (QuatrixAuthorizationException aex)
             {
                 Logout(true);
                 Debug.Logger.Error("qx-outlook", aex);
-                CreateAttach(urls);
+                if (!IsLoggedIn)
+                    CreateAttach(urls);
             }
             catch (Exception e)
             {
@@ -245,7 +247,7 @@ namespace QOP10NF40
 
         private void InspectorWrapper_Closed(InspectorWrapper sender)
         {
-            Outlook.MailItem mi = sender.Inspector.CurrentItem;
+            Outlook.MailItem mi = sender.Inspector.CurrentItem as Outlook.MailItem;
             Forms.Uploader uploader = this[mi];
             CloseUpload(uploader);
         }

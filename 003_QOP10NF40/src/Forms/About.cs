@@ -86,7 +86,7 @@ namespace QOP10NF40.Forms
                 case UpdateStates.UpdateAvailable:
                     // State is UpdateAvailable only after the user accepted the prompt, so the
                     // download starts at once and the dialog closes after a successful install.
-                    Task.Run(()=>Update(true), cancellationToken.Token);
+                    Update(true);
                     break;
                 case UpdateStates.Updated:
                     btnUpdate.ForeColor = Color.Orange;
@@ -133,10 +133,14 @@ namespace QOP10NF40.Forms
             if (available)
             {
                 // If an About dialog is already open and the update is optional, no prompt is
-                // shown and that dialog handles it.
+                // shown and that dialog handles it; the next dialog checks again rather than
+                // download unasked.
                 if (Application.OpenForms.Cast<System.Windows.Forms.Form>().Any(form1 => form1 is About) &&  
                    !Globals.ThisAddIn.Manager.API.Profile.force_plugin_update)
+                {
+                    State = UpdateStates.Default;
                     return;
+                }
 
                 // Set before the new dialog opens so its OnHandleCreated starts downloading right
                 // away.
@@ -255,12 +259,14 @@ namespace QOP10NF40.Forms
                 // exception.
                 Updater?.Dispose();
                 Updater = null;
-                // Any unfinished mandatory update is marked Error, which lies outside the busy
-                // range, and is then checked and prompted again. This also covers cancellation.
-                if (Globals.ThisAddIn.Manager.API.Profile.force_plugin_update && State!=UpdateStates.Updated)
+                // Any unfinished update is marked Error, which lies outside the busy range, so a
+                // later check runs; a mandatory one is then checked and prompted again. This also
+                // covers cancellation.
+                if (State!=UpdateStates.Updated)
                 {
                     State = UpdateStates.Error;
-                    CheckAndUpdate();
+                    if (Globals.ThisAddIn.Manager.API.Profile.force_plugin_update)
+                        CheckAndUpdate();
                 }
             }
         }

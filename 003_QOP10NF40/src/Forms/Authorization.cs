@@ -105,13 +105,14 @@ namespace QOP10NF40.Forms
                     API.KeepAlive = true;
                     PrintSuccess(Messages.Info.authorize_status_logged);
 
-                    // close dialog after 2 second
-                    var thread = new Thread(() =>
+                    // close dialog after 2 second, on the dialog's own thread
+                    var timer = new System.Windows.Forms.Timer { Interval = 2000 };
+                    timer.Tick += (s, e) =>
                     {
-                        Thread.Sleep(2000);
+                        timer.Dispose();
                         DialogResult = DialogResult.OK;
-                    });
-                    thread.Start();
+                    };
+                    timer.Start();
                 }
                 catch (QuatrixBlacklistException ex)
 
@@ -187,11 +188,11 @@ namespace QOP10NF40.Forms
                    
                     if (API.AccountInfo.Idps.Count != 0)
                     {
-                        Graphics grap = base.CreateGraphics();
                         // Height follows horizontal DPI, for example 483 * 144 / 96 = 724.5, which
                         // Convert.ToInt32 rounds to 724. The later Height = 400 settings are not
                         // scaled.
-                        base.Height = Convert.ToInt32(483 * grap.DpiX / 96); //SSO FORM HEIGHT
+                        using (Graphics grap = base.CreateGraphics())
+                            base.Height = Convert.ToInt32(483 * grap.DpiX / 96); //SSO FORM HEIGHT
                         //exist SSO, shows SSO button
                         btnSSO.Visible = true;
                         lbSSO.Visible = true;
@@ -285,9 +286,12 @@ namespace QOP10NF40.Forms
                         var qrCode = System.Convert.FromBase64String(ProfileActions.Generate2FA(API));
                         Image img;
 
+                        // Copied while the stream is open: an image read from a stream needs it
+                        // for as long as it is drawn.
                         using (var ms = new MemoryStream(qrCode))
+                        using (var source = Image.FromStream(ms))
                         {
-                            img = Image.FromStream(ms);
+                            img = new Bitmap(source);
                         }
 
                         // Redrawn at 180x180 into a new bitmap that replaces the logo image.
@@ -406,13 +410,14 @@ namespace QOP10NF40.Forms
                 API.KeepAlive = true;
                 PrintSuccess(Messages.Info.authorize_status_logged);
 
-                // close dialog after 2 second
-                var thread = new Thread(() =>
+                // close dialog after 2 second, on the dialog's own thread
+                var timer = new System.Windows.Forms.Timer { Interval = 2000 };
+                timer.Tick += (s, e) =>
                 {
-                    Thread.Sleep(2000);
+                    timer.Dispose();
                     DialogResult = DialogResult.OK;
-                });
-                thread.Start();
+                };
+                timer.Start();
             }
             catch (FormatException ex)
             {
