@@ -55,6 +55,10 @@ namespace QuatrixServer
             root = dataFolder;
             updates = updateFolder;
             timeout = TimeSpan.FromSeconds(sessionSeconds);
+            // Nodes live in memory and their ids start again at each start, so files left by an
+            // earlier run are dropped.
+            if (Directory.Exists(Path.Combine(root, "files")))
+                Directory.Delete(Path.Combine(root, "files"), true);
             Directory.CreateDirectory(Path.Combine(root, "files"));
             foreach (JObject account in data["accounts"])
             {
