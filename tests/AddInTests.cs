@@ -298,46 +298,25 @@ namespace Welrovan.Tests
         }
 
         [Fact]
-        public void AnAcceptedUpdatePromptDownloadsAndInstallsOnTheDialogsThread()
-        {
-            SignIn();
-            var package = Path.Combine(service.Root, "updates", "QOP10NF40-1.2.4.msi");
-            Directory.CreateDirectory(Path.GetDirectoryName(package));
-            File.WriteAllText(package, "package 1.2.4");
-            var installed = Path.Combine(service.Root, "installed");
-            var context = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            try
-            {
-                Assert.Equal(2, Answer(() =>
-                {
-                    QOP10NF40.Forms.About.CheckAndUpdate();
-                    Pump(() => Directory.Exists(installed) && Directory.GetFiles(installed).Any(f => File.ReadAllText(f) == "package 1.2.4") && !Application.OpenForms.OfType<QOP10NF40.Forms.About>().Any());
-                }, DialogResult.Yes));
-            }
-            finally
-            {
-                System.Threading.SynchronizationContext.SetSynchronizationContext(context);
-                File.Delete(package);
-            }
-        }
-
-        [Fact]
-        public void AnUpdateFoundBehindAnOpenAboutOrAFailedDownloadLeavesTheNextCheckToAsk()
+        public void AnUpdateFoundBehindAnOpenAboutOrAFailedDownloadLeavesTheNextCheckToAskAndAnAcceptedOneInstalls()
         {
             SignIn();
             var package = Path.Combine(service.Root, "updates", "QOP10NF40-1.2.3.msi");
+            var installed = Path.Combine(service.Root, "installed");
+            var content = Guid.NewGuid().ToString();
             Directory.CreateDirectory(Path.GetDirectoryName(package));
-            File.WriteAllText(package, "package 1.2.3");
+            File.WriteAllText(package, content);
             Func<Form, string> label = about => about.Controls["btnUpdate"].Text;
-            Action<int> wait = ms => { var watch = Stopwatch.StartNew(); Pump(() => watch.ElapsedMilliseconds > ms); };
+            var context = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             try
             {
                 using (var open = QOP10NF40.Forms.About.Create())
                 {
                     open.Show();
                     Pump(() => label(open) == QOP10NF40.Messages.Info.label_update_available);
-                    Assert.Equal(0, Answer(() => { QOP10NF40.Forms.About.CheckAndUpdate(); wait(1000); }));
+                    var watch = Stopwatch.StartNew();
+                    Assert.Equal(0, Answer(() => { QOP10NF40.Forms.About.CheckAndUpdate(); Pump(() => watch.ElapsedMilliseconds > 1000); }));
                     using (var next = QOP10NF40.Forms.About.Create())
                     {
                         next.Show();
@@ -348,12 +327,20 @@ namespace Welrovan.Tests
                         Pump(() => label(next) == Error.update_error);
                     }
                 }
-                File.WriteAllText(package, "package 1.2.3");
-                Assert.Equal(1, Answer(() => { QOP10NF40.Forms.About.CheckAndUpdate(); wait(1000); }, DialogResult.No));
+                File.WriteAllText(package, content);
+                // The prompt, then the success message, both on the add-in's thread.
+                Assert.Equal(2, Answer(() =>
+                {
+                    QOP10NF40.Forms.About.CheckAndUpdate();
+                    Pump(() => Directory.Exists(installed) && Directory.GetFiles(installed).Any(f => File.ReadAllText(f) == content) && !Application.OpenForms.OfType<QOP10NF40.Forms.About>().Any());
+                }, DialogResult.Yes));
             }
             finally
             {
+                System.Threading.SynchronizationContext.SetSynchronizationContext(context);
                 File.Delete(package);
+                // As a restart of Outlook does, so that the other tests find no update installed.
+                typeof(QOP10NF40.Forms.About).GetField("State", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, Welrovan.Environment.Update.UpdateStates.Default);
             }
         }
     }
