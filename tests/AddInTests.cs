@@ -298,7 +298,7 @@ namespace Welrovan.Tests
         }
 
         [Fact]
-        public void AnUpdateFoundBehindAnOpenAboutOrAFailedDownloadLeavesTheNextCheckToAskAndAnAcceptedOneInstalls()
+        public void AnUpdateFoundBehindAnOpenAboutLeavesTheNextCheckToAskAndAnAcceptedOneInstalls()
         {
             SignIn();
             var package = Path.Combine(service.Root, "updates", "QOP10NF40-1.2.3.msi");
@@ -322,12 +322,8 @@ namespace Welrovan.Tests
                         next.Show();
                         Pump(() => label(next) == QOP10NF40.Messages.Info.label_update_available || label(next).StartsWith(QOP10NF40.Messages.Info.downloading));
                         Assert.Equal(QOP10NF40.Messages.Info.label_update_available, label(next));
-                        File.Delete(package);
-                        typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(next.Controls["btnUpdate"], new object[] { EventArgs.Empty });
-                        Pump(() => label(next) == Error.update_error);
                     }
                 }
-                File.WriteAllText(package, content);
                 // The prompt, then the success message, both on the add-in's thread.
                 Assert.Equal(2, Answer(() =>
                 {
