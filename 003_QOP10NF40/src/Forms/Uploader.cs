@@ -57,17 +57,12 @@ namespace QOP10NF40.Forms
             lbStatus.Text = "The files are uploaded and shared when the mail is sent.";
         }
 
-        private static string FormatSize(long size)
-        {
-            return size > 0 ? Formatting.FormatByteSizeString(size) : "0 B";
-        }
-
         public void Add(string[] paths)
         {
             foreach (var path in paths)
             {
                 var upload = uploader.Add(path);
-                var row = new ListViewItem(new[] { Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), FormatSize(upload.Length), "Waiting" });
+                var row = new ListViewItem(new[] { Path.GetFileName(path.TrimEnd(Path.DirectorySeparatorChar)), Formatting.FormatByteSizeString(upload.Length), "Waiting" });
                 list.Items.Add(row);
                 upload.UploadStatusChanged += (sender, status) => BeginInvoke(new MethodInvoker(() => row.SubItems[2].Text = status.ToString()));
                 upload.ProgressChanged += Upload_ProgressChanged;
@@ -86,7 +81,7 @@ namespace QOP10NF40.Forms
             uploader.DestinationFolder = FileOperations.CreateFolder(home, "Outlook " + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
             total = uploader.ByteToSendLenght;
             btnPause.Enabled = btnCancel.Enabled = true;
-            lbStatus.Text = "Uploading " + FormatSize(total);
+            lbStatus.Text = "Uploading " + Formatting.FormatByteSizeString(total);
             uploader.Start();
         }
 
@@ -101,7 +96,7 @@ namespace QOP10NF40.Forms
             BeginInvoke(new MethodInvoker(() =>
             {
                 progress.Value = total == 0 ? 100 : (int)Math.Min(100, sent * 100 / total);
-                lbStatus.Text = string.Format("{0} of {1} uploaded, {2}/s", FormatSize(sent), FormatSize(total), FormatSize(e.UploadSpeed));
+                lbStatus.Text = string.Format("{0} of {1} uploaded, {2}/s", Formatting.FormatByteSizeString(sent), Formatting.FormatByteSizeString(total), Formatting.FormatByteSizeString(e.UploadSpeed));
             }));
         }
 
