@@ -55,7 +55,7 @@ namespace QOP10NF40.Forms
 
             if (Globals.ThisAddIn.Manager.API==null) return dlg;
             
-            dlg.Updater = new QuatrixUpdate(Globals.ThisAddIn.Manager.API, Globals.ThisAddIn.Manager.AddInsInfo, "/api/app/update/outlookplugin");
+            dlg.Updater = new QuatrixUpdate(Globals.ThisAddIn.Manager.API, Globals.ThisAddIn.Manager.AddInsInfo, QuatrixAddInManager.UPDATE_URI);
             return dlg;
         }
 
@@ -66,7 +66,7 @@ namespace QOP10NF40.Forms
             if (State == UpdateStates.Updated || (State >= UpdateStates.Checking && State <= UpdateStates.Installing))
                 return;
 
-            var update = new QuatrixUpdate(Globals.ThisAddIn.Manager.API, Globals.ThisAddIn.Manager.AddInsInfo, "/api/app/update/outlookplugin");
+            var update = new QuatrixUpdate(Globals.ThisAddIn.Manager.API, Globals.ThisAddIn.Manager.AddInsInfo, QuatrixAddInManager.UPDATE_URI);
             // Not awaited, so the caller returns at once while the check runs in the background.
             CheckAndUpdateAsync(update);
         }

@@ -12,7 +12,7 @@ namespace Welrovan.Environment.Update
 		public virtual void Install()
 		{
 			if(string.IsNullOrWhiteSpace(MsiPackege) || !File.Exists(MsiPackege))
-				throw new QuatrixUpdateException(Error.update_file_doesnt_exists, 16390);
+				throw new QuatrixUpdateException(Error.update_file_doesnt_exists, QuatrixUpdateException.UPDATE_FILE_DOESNT_EXISTS);
 			
 			var info = new ProcessStartInfo("msiexec", string.Format("/i \"{0}\" /qn", MsiPackege));
 			info.Verb = "runas";
@@ -28,7 +28,7 @@ namespace Welrovan.Environment.Update
 				}while (!process.HasExited);
 				
 				if( process.ExitCode != 0 )
-					throw new QuatrixUpdateException(string.Format(Error.install_error, process.ExitCode), 16391);
+					throw new QuatrixUpdateException(string.Format(Error.install_error, process.ExitCode), QuatrixUpdateException.INSTALL_ERROR);
 			}
 		}
 				

@@ -70,13 +70,13 @@ namespace Welrovan.Environment.Update
 				if (webResponse.StatusCode != HttpStatusCode.OK)
 					throw new QuatrixUpdateException(
 						string.Format(Error.unexpected_server_response, (int)webResponse.StatusCode),
-						16384
+						QuatrixUpdateException.UNEXPECTED_SERVER_RESPONSE
 						);
 				
 				responseStream = webResponse.GetResponseStream();
 				
 				if( ! responseStream.CanRead )
-					throw new QuatrixUpdateException(Error.response_not_readable, 16385);
+					throw new QuatrixUpdateException(Error.response_not_readable, QuatrixUpdateException.RESPONCE_STREAM_NOT_READABLE);
 				
 				reader = new StreamReader(responseStream);
 				fileUpdateUri = reader.ReadToEnd();
@@ -130,7 +130,7 @@ namespace Welrovan.Environment.Update
 			if(string.IsNullOrEmpty(fileUpdateUri))
 			{
 				State = UpdateStates.Error;
-				throw new QuatrixUpdateException(Error.cant_find_update_uri, 16392);
+				throw new QuatrixUpdateException(Error.cant_find_update_uri, QuatrixUpdateException.CANT_FIND_UPDATE_URI);
 			}
 			
 			MsiPackege = Path.GetTempFileName();
@@ -153,7 +153,7 @@ namespace Welrovan.Environment.Update
 		protected virtual Version GetVersion()
 		{
 			if(string.IsNullOrEmpty(fileUpdateUri))
-				throw new QuatrixUpdateException(Error.empty_response, 16386);
+				throw new QuatrixUpdateException(Error.empty_response, QuatrixUpdateException.EMPTY_RESPONSE);
 			
 			string[] ladyResponse = fileUpdateUri.Split( new char[] {'"', '{', '}', '\n'}, StringSplitOptions.RemoveEmptyEntries );
 			for (int i = 0; i < ladyResponse.Length; i++) {
@@ -163,7 +163,7 @@ namespace Welrovan.Environment.Update
 										
 					int index = fileUpdateUri.LastIndexOf('/');
 					if(index < 0)
-						throw new QuatrixUpdateException(Error.invalid_update_uri, 16388);
+						throw new QuatrixUpdateException(Error.invalid_update_uri, QuatrixUpdateException.INVALID_UPDATE_URI);
 					
 					var fileName = fileUpdateUri.Substring(index + 1);
 					
@@ -174,7 +174,7 @@ namespace Welrovan.Environment.Update
 					if( string.IsNullOrEmpty(fileVersion) )
 						throw new QuatrixUpdateException(
 							string.Format(Error.uri_doesnt_containe_update_version, fileName),
-							16389
+							QuatrixUpdateException.URL_DOESNT_CONTAINE_UPDATE_VERSION
 							);
 						
 					
@@ -183,7 +183,7 @@ namespace Welrovan.Environment.Update
 				}
 			}
 			
-			throw new QuatrixUpdateException(Error.response_doesnt_containe_uri, 16387);
+			throw new QuatrixUpdateException(Error.response_doesnt_containe_uri, QuatrixUpdateException.RESPONSE_DOESNT_CONTAINE_URL);
 		}
 		
 	}
