@@ -43,15 +43,15 @@ namespace QOP10NF40
                 Outlook.MailItem mail = null;
                 Logger l = Logger.GetInstance();
                 l.Debug("qx-outlook", "get active window");
-                object tmp = Globals.ThisAddIn.Application.ActiveWindow();
-                if (tmp is Outlook.Inspector)
+                object window = Globals.ThisAddIn.Application.ActiveWindow();
+                if (window is Outlook.Inspector)
                 {
-                    mail = (tmp as Outlook.Inspector).CurrentItem as Outlook.MailItem;
+                    mail = (window as Outlook.Inspector).CurrentItem as Outlook.MailItem;
                     l.Debug("qx-outlook", "active window is inspector");
                 }
-                else if (tmp is Outlook.Explorer)
+                else if (window is Outlook.Explorer)
                 {
-                    mail = (tmp as Outlook.Explorer).ActiveInlineResponse as Outlook.MailItem;
+                    mail = (window as Outlook.Explorer).ActiveInlineResponse as Outlook.MailItem;
                     l.Debug("qx-outlook", "active window is explorer");
                 }
                 return mail;

@@ -144,7 +144,7 @@ namespace QOP10NF40
                 IEnumerable<Contact> existing = ContactActions.GetContacts(API);
                 foreach (Outlook.Recipient recipient in recipients)
                 {
-                    source = GetSenderSMTPAddress(recipient.AddressEntry);
+                    source = GetRecipientSMTPAddress(recipient.AddressEntry);
                     if (String.IsNullOrEmpty(source))
                     {
                         throw new ArgumentException(Messages.Error.failed_get_smtp_address);
@@ -220,7 +220,7 @@ namespace QOP10NF40
         /// user's primary address, or fall back to the MAPI PR_SMTP_ADDRESS property, which may be
         /// null.
         /// </summary>
-        private string GetSenderSMTPAddress(Outlook.AddressEntry entry)
+        private string GetRecipientSMTPAddress(Outlook.AddressEntry entry)
         {
             if(0 != String.Compare(entry.Type, EXCHANGE_USER, true))
             {
@@ -230,10 +230,10 @@ namespace QOP10NF40
             if (Outlook.OlAddressEntryUserType.olExchangeUserAddressEntry.Equals(entry.AddressEntryUserType)
                 || Outlook.OlAddressEntryUserType.olExchangeRemoteUserAddressEntry.Equals(entry.AddressEntryUserType))
             {
-                Outlook.ExchangeUser corporateEL = entry.GetExchangeUser();
-                if (corporateEL != null)
+                Outlook.ExchangeUser exchangeUser = entry.GetExchangeUser();
+                if (exchangeUser != null)
                 {
-                    return corporateEL.PrimarySmtpAddress;
+                    return exchangeUser.PrimarySmtpAddress;
                 }
             }
             return entry.PropertyAccessor.GetProperty(PR_SMTP_ADDRESS) as string;

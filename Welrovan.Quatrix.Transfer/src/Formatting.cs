@@ -32,11 +32,11 @@ namespace Welrovan.Quatrix.Transfer
             short siPrefixIndex = (short)(powIndex / 3);
 
             // For 1,234,567 bytes powIndex is 6, the divisor 10^6 and the unit MB, giving 1.23 MB.
-            var KilobyteSize = (decimal)Math.Pow(10, (powIndex - powIndex % 3));
+            var divisor = (decimal)Math.Pow(10, (powIndex - powIndex % 3));
 
             prefix = SiPrefix.Names[siPrefixIndex];
 
-            return Math.Round(size / KilobyteSize, 2);
+            return Math.Round(size / divisor, 2);
         }
     }	
 }

@@ -16,7 +16,7 @@ namespace Welrovan.Quatrix.Transfer
 		/// <summary>
 		/// Index n is the unit for 10^(3n) bytes; Formatting picks it from the size's digit count.
 		/// </summary>
-		private static readonly String[] metrix = new String[] { "B", "kB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB" };
-		public static String[] Names { get { return metrix; } }
+		private static readonly String[] names = new String[] { "B", "kB", "MB", "GB", "TB", "PB", "EB", "ZB", "YB" };
+		public static String[] Names { get { return names; } }
 	}
 }

@@ -28,8 +28,8 @@ namespace QOP10NF40.Forms
         /// before an automatic close.
         /// </summary>
         internal const int CLOSE_WAIT_TIME = 2000;
-        private readonly CancellationTokenSource cancellationToken = new CancellationTokenSource();   
-        private CancellationToken CancelltaionToken => cancellationToken.Token;
+        private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();   
+        private CancellationToken CancellationToken => cancellationTokenSource.Token;
         private QuatrixUpdate Updater { get; set; }          
 
         #region CTOR
@@ -102,7 +102,7 @@ namespace QOP10NF40.Forms
         {
             // Stops the dot animation and makes pending steps throw before they touch the closed
             // form.
-            cancellationToken.Cancel();
+            cancellationTokenSource.Cancel();
             base.OnClosed(e);
         }
 
@@ -135,7 +135,7 @@ namespace QOP10NF40.Forms
                 // If an About dialog is already open and the update is optional, no prompt is
                 // shown and that dialog handles it; the next dialog checks again rather than
                 // download unasked.
-                if (Application.OpenForms.Cast<System.Windows.Forms.Form>().Any(form1 => form1 is About) &&  
+                if (Application.OpenForms.Cast<System.Windows.Forms.Form>().Any(openForm => openForm is About) &&  
                    !Globals.ThisAddIn.Manager.API.Profile.force_plugin_update)
                 {
                     State = UpdateStates.Default;
@@ -185,7 +185,7 @@ namespace QOP10NF40.Forms
             var result = await VisualizationAction(()=>CheckUpdate(), Message.checking_update);
             // If the dialog closed during the check, this throws instead of updating disposed
             // controls.
-            CancelltaionToken.ThrowIfCancellationRequested();
+            CancellationToken.ThrowIfCancellationRequested();
 
             if (Updater.State == UpdateStates.UpToDate)
             {
@@ -221,7 +221,7 @@ namespace QOP10NF40.Forms
                 }
 
                 // Install is not started if the dialog closed while downloading.
-                CancelltaionToken.ThrowIfCancellationRequested();
+                CancellationToken.ThrowIfCancellationRequested();
                 result = await VisualizationAction(Installing, Message.installing);
 
                 if (result)
@@ -290,7 +290,7 @@ namespace QOP10NF40.Forms
                 {
                     // Leaves the loop once the form closes so no Invoke reaches a disposed
                     // control.
-                    if (cancellationToken.IsCancellationRequested)
+                    if (cancellationTokenSource.IsCancellationRequested)
                         return;
 
                     Thread.Sleep(300);

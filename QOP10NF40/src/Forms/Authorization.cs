@@ -191,8 +191,8 @@ namespace QOP10NF40.Forms
                         // Height follows horizontal DPI, for example 483 * 144 / 96 = 724.5, which
                         // Convert.ToInt32 rounds to 724. The later Height = 400 settings are not
                         // scaled.
-                        using (Graphics grap = base.CreateGraphics())
-                            base.Height = Convert.ToInt32(483 * grap.DpiX / 96); //SSO FORM HEIGHT
+                        using (Graphics graphics = base.CreateGraphics())
+                            base.Height = Convert.ToInt32(483 * graphics.DpiX / 96); //SSO FORM HEIGHT
                         //exist SSO, shows SSO button
                         btnSSO.Visible = true;
                         lbSSO.Visible = true;
@@ -321,11 +321,11 @@ namespace QOP10NF40.Forms
                         // y 273.
                         picSignBoard.Location = new Point(picSignBoard.Location.X, 306);
                         lbInfo.Location = new Point(lbInfo.Location.X, 306);
-                        ib.MaximumSize = System.Drawing.Size.Empty;
-                        ib.Location = new Point(59, 30);
-                        ib.Height = 180;
-                        ib.Width = 180;
-                        ib.Image = bmp;
+                        picLogo.MaximumSize = System.Drawing.Size.Empty;
+                        picLogo.Location = new Point(59, 30);
+                        picLogo.Height = 180;
+                        picLogo.Width = 180;
+                        picLogo.Image = bmp;
 
                         txtHost.Visible = txtEmail.Visible = txtPassword.Visible = btnResetPassword.Visible = checkRemember.Visible = lbSSO.Visible = btnSSO.Visible = false;
                         Height = 400;
@@ -609,8 +609,8 @@ namespace QOP10NF40.Forms
             picSignBoard = GetControl<ImageBox>("picSignBoard");
             picSignBoard.BackgroundImage = Resources.signboard;
 
-            ib = GetControl<ImageBox>("picLogo");
-            ib.BackgroundImage = Resources.logo;
+            picLogo = GetControl<ImageBox>("picLogo");
+            picLogo.BackgroundImage = Resources.logo;
 
             txtHost = GetControl<TextBox>("txtHost");
             txtHost.TabIndex = 0;
@@ -659,7 +659,7 @@ namespace QOP10NF40.Forms
         private Color error;
         private Color success;
         private ImageBox picSignBoard;
-        private ImageBox ib;
+        private ImageBox picLogo;
         private Button btnLogIn;
         private Button btnResetPassword;
         private Button btnSSO;

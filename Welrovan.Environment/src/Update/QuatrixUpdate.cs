@@ -155,11 +155,11 @@ namespace Welrovan.Environment.Update
 			if(string.IsNullOrEmpty(fileUpdateUri))
 				throw new QuatrixUpdateException(Error.empty_response, QuatrixUpdateException.EMPTY_RESPONSE);
 			
-			string[] ladyResponse = fileUpdateUri.Split( new char[] {'"', '{', '}', '\n'}, StringSplitOptions.RemoveEmptyEntries );
-			for (int i = 0; i < ladyResponse.Length; i++) {
-				if(string.Compare(ladyResponse[i], "url", true) == 0 && (i + 2) < ladyResponse.Length )
+			string[] responseParts = fileUpdateUri.Split( new char[] {'"', '{', '}', '\n'}, StringSplitOptions.RemoveEmptyEntries );
+			for (int i = 0; i < responseParts.Length; i++) {
+				if(string.Compare(responseParts[i], "url", true) == 0 && (i + 2) < responseParts.Length )
 				{
-					fileUpdateUri = ladyResponse[i + 2];
+					fileUpdateUri = responseParts[i + 2];
 										
 					int index = fileUpdateUri.LastIndexOf('/');
 					if(index < 0)
