@@ -163,7 +163,6 @@ namespace QOP10NF40
                 return;
             }
 
-            String err = String.Empty;
             try
             {
                 API.Logout();
@@ -172,7 +171,6 @@ namespace QOP10NF40
             {
                 Logger l = Logger.GetInstance();
                 l.Error("qx-outlook", e);
-                err = e.Message;
             }
             finally
             {

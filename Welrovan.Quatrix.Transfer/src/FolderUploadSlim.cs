@@ -58,8 +58,7 @@ namespace Welrovan.Quatrix.Transfer
             if (Status == UploadStatus.Canceled)
                 return null;
             ResetEvent.WaitOne();
-            var upload = new ChildFileUpload(filePath, ResetEvent, this);
-            return upload;
+            return new ChildFileUpload(filePath, ResetEvent, this);
         }
 
         protected override FolderUpload<FileUploadSlim> OnFolderUploadInitialize(System.IO.DirectoryInfo folder, Metadata parent)
@@ -67,8 +66,7 @@ namespace Welrovan.Quatrix.Transfer
             if (Status == UploadStatus.Canceled)
                 return null;
             ResetEvent.WaitOne();
-            var upload = new ChildFolderUpload(this, folder, ResetEvent);
-            return upload;
+            return new ChildFolderUpload(this, folder, ResetEvent);
         }
 
         /// <summary>

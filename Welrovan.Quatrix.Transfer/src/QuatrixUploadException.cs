@@ -10,7 +10,7 @@ namespace Welrovan.Quatrix.Transfer
             : base(msg, code)
         {
             // Logs at construction, so instances are recorded even if never thrown.
-            Debug.Logger.Error("qxtransfer", (Exception)this, "QuatrixUploadException");
+            Debug.Logger.Error("qxtransfer", this, "QuatrixUploadException");
         }
 
         /// <summary>

@@ -126,8 +126,7 @@ namespace QOP10NF40.Forms
         private static async Task CheckAndUpdateAsync(QuatrixUpdate update)
         {
             State = UpdateStates.Checking;
-            var task = Task.Run(() => CheckUpdate(update));
-            var available = await task;
+            var available = await Task.Run(() => CheckUpdate(update));
             State = update.State;
 
             if (available)

@@ -196,7 +196,7 @@ namespace QOP10NF40.Forms
                         //exist SSO, shows SSO button
                         btnSSO.Visible = true;
                         lbSSO.Visible = true;
-                        Idps idp = (Idps)API.AccountInfo.Idps[0];
+                        Idps idp = API.AccountInfo.Idps[0];
                         btnSSO.Text = idp.name;
                     }
                     // Hides any error left from an earlier failed host attempt.
@@ -397,7 +397,7 @@ namespace QOP10NF40.Forms
                 API.Password = txtPassword.Text;
                 // ToString(3) keeps three version parts of the add-in version, for example
                 // major.minor.build.
-                API.UserAgent = string.Format(QuatrixAddInManager.USER_AGENT_HEADER_FORMAT, Globals.ThisAddIn.Manager.AddInsInfo.Version.ToString(3), Environment.OSVersion, Globals.ThisAddIn.Application.Version.ToString());
+                API.UserAgent = string.Format(QuatrixAddInManager.USER_AGENT_HEADER_FORMAT, Globals.ThisAddIn.Manager.AddInsInfo.Version.ToString(3), Environment.OSVersion, Globals.ThisAddIn.Application.Version);
                 API.Remember = checkRemember.Checked ? RememberOptions.RememberMe : RememberOptions.NoRememberMe;
 
                 // False means the server wants a further factor rather than reporting a failure.
